@@ -1,4 +1,5 @@
 using System;
+using System.Configuration;
 using System.IO;
 using System.Net;
 using System.Runtime.Serialization;
@@ -22,8 +23,8 @@ namespace EvnoNor
         private string m_get_request = "<basic_url/>rest/v1/lead/<user_id/>.json?access_token=<token/>&fields=email,subscribedSSDDashboard";
 
         private const string m_current_email_reg = "CurrentEmail";
-        private const string m_identity_url = "https://marketing-instance.example/identity/";
-        private const string m_rest_url = "https://marketing-instance.example/";
+        private readonly string m_identity_url = ConfigurationManager.AppSettings["identity_url"];
+        private readonly string m_rest_url = ConfigurationManager.AppSettings["rest_url"];
         private const string m_leads_url = "rest/v1/leads.json";
         private const string m_current_user_id_string = "user_id";
 

@@ -56,6 +56,8 @@ namespace EvnoNor
         {
             monitorAllThread = new Thread(monitorAllWorker);
             monitorAllThread.Name = "monitorAllWorker";
+            // A background thread, so that the process can end when the service stops.
+            monitorAllThread.IsBackground = true;
             monitorAllThread.Start();
         }
 
