@@ -166,8 +166,10 @@ namespace EvnoNor
                         streamWriter.Close();
 
                         // GetResponse throws WebException for error statuses. The catch below
-                        // turns that into false, just like a non-200 status.
-                        HttpWebResponse httpResponse = (HttpWebResponse)httpRequest.GetResponse();
+                        // turns that into false, just like a non-200 status. Each response is
+                        // closed, so that its connection is free for the next message: a host
+                        // allows two.
+                        using (HttpWebResponse httpResponse = (HttpWebResponse)httpRequest.GetResponse())
                         if(httpResponse.StatusCode == HttpStatusCode.OK)
                         {
                             return true;
@@ -177,6 +179,8 @@ namespace EvnoNor
                 catch(Exception e)
                 {
                     e.ToString();
+                    if (e is WebException && ((WebException)e).Response != null)
+                        ((WebException)e).Response.Close();
                 }
             }
             return false;

@@ -13,8 +13,6 @@ using System.Threading;
 using Microsoft.Win32;
 using Xunit;
 
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
-
 namespace EvnoNor.Tests
 {
     [CollectionDefinition("service")]
