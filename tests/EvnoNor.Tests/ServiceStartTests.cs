@@ -29,8 +29,7 @@ namespace EvnoNor.Tests
             if (seed)
             {
                 StandIns.Run(Path.Combine(StandIns.Stubs, "seed_registry.sh"), Path.Combine(root, "registry"), root + "/install/", StandIns.Email, "1");
-                File.WriteAllText(stand.Outbox, "");
-                File.WriteAllText(stand.Leads, "{\"leads\": [{\"id\": 1, \"email\": \"" + StandIns.Email + "\", \"unsubscribed\": false, \"subscribedSSDDashboard\": true}]}");
+                stand.Subscribe(StandIns.Email);
                 stand.Lista("config", "2.1.0");
             }
             var environment = new Dictionary<string, string>

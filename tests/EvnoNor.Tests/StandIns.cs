@@ -98,8 +98,7 @@ namespace EvnoNor.Tests
                 foreach (string alert in new[] { "ea_app_update", "ea_fw_update", "ea_drive_full", "ea_temperature", "ea_smart", "ea_life" })
                     key.SetValue(alert, 1, RegistryValueKind.DWord);
             }
-            File.WriteAllText(Leads, "{\"leads\": [{\"id\": 1, \"email\": \"" + email + "\", \"unsubscribed\": false, \"subscribedSSDDashboard\": true}]}");
-            File.WriteAllText(Outbox, "");
+            Subscribe(email);
             File.WriteAllText(Drives, drives);
             foreach (string entry in Directory.GetFiles(EventLogDir, "*.log", SearchOption.AllDirectories))
                 File.Delete(entry);
@@ -111,6 +110,13 @@ namespace EvnoNor.Tests
                 service.m_server_url = serverUrl;
             Assert.True((bool)Call(service, "initParts"));
             return service;
+        }
+
+        /// <summary>Makes the recipient the one subscribed lead, and empties the outbox.</summary>
+        public void Subscribe(string email)
+        {
+            File.WriteAllText(Leads, "{\"leads\": [{\"id\": 1, \"email\": \"" + email + "\", \"unsubscribed\": false, \"subscribedSSDDashboard\": true}]}");
+            File.WriteAllText(Outbox, "");
         }
 
         /// <summary>Lists the version in the served update list under the server folder.</summary>
