@@ -476,8 +476,8 @@ namespace EvnoNor
             // date is kept per serial number and firmware version.
             if (iFw > 0)
             {
-                // When no update is found (including when the server cannot be reached), this
-                // block does nothing and the counter is left unchanged.
+                // When no update is found (including when the server cannot be reached), the
+                // counter goes back to 1, as for the application update.
                 if (checkFirmwareUpdate(ref fw_version))
                 {
                     if (iFw <= m_dashboard_service.getEmailInstance().m_firmware_update.max_time)
@@ -542,13 +542,11 @@ namespace EvnoNor
 
                         }
                     }
-                    else
-                    {
-                        // Reached only when the counter has gone past max_time. It is set back to
-                        // 1, so alerts start again on a later pass.
-                        if (iFw > 0)
-                            m_dashboard_service.getRegHelperInstance().SetIntValueKey(m_ea_fw_update_string, 1);
-                    }
+                }
+                else
+                {
+                    if (iFw > 0)
+                        m_dashboard_service.getRegHelperInstance().SetIntValueKey(m_ea_fw_update_string, 1);
                 }
             }
 

@@ -78,6 +78,11 @@ namespace EvnoNor.Tests
             Message message = Assert.Single(Check(service));
             Assert.Contains("you have FW100, the new firmware is FW200", message.Body);
             Assert.Equal(2, service.getRegHelperInstance().GetIntValueKey("ea_fw_update"));
+
+            // Past max_time the counter stays where it is while the update is still offered.
+            service.getRegHelperInstance().SetIntValueKey("ea_fw_update", 3);
+            Assert.Single(Check(service));
+            Assert.Equal(3, service.getRegHelperInstance().GetIntValueKey("ea_fw_update"));
         }
 
         [Fact]
@@ -106,7 +111,10 @@ namespace EvnoNor.Tests
             // threshold, flag 0x01 unset, result good).
             EvnoNor service = stand.NewService(Drive(0, "SN-OK") + "\n" + Drive(1, "SN-EDGE", life: "0", temperature: "69.9",
                 volumes: "simple:536870912:0", smart: "5:A:10:0x33:0:poor,9:B:0:0x33:1:poor,12:C:10:0x32:1:poor,187:D:10:0x33:1:good"));
+            service.getRegHelperInstance().SetIntValueKey("ea_fw_update", 3);
             Assert.Empty(Check(service));
+            // No newer firmware sets the firmware counter back to 1.
+            Assert.Equal(1, service.getRegHelperInstance().GetIntValueKey("ea_fw_update"));
         }
     }
 }
