@@ -172,6 +172,9 @@ namespace EvnoNor
                     // ex.Response is an HTTP response whenever the status is ProtocolError.
                     m_dashboard_service.eventLog1.WriteEntry("IsConnectionAvailable Exception: " + ((HttpWebResponse)ex.Response).StatusCode);
                 }
+                // The error response is closed too, so that its connection is free again.
+                if (ex.Response != null)
+                    ex.Response.Close();
                 return false;
             }
 
