@@ -105,14 +105,10 @@ namespace EvnoNor
                                     if (list != null)
                                     {
                                         application = list.Application_Installer;
-                                        // Dots are removed and the remaining digits are compared
-                                        // as one integer, for example "1.2.10" -> 1210 and "1.3.0"
-                                        // -> 130. The order is only meaningful while both strings
-                                        // share the same digit layout.
-                                        string lv = application.version.Replace(".", "");
-                                        string cv = m_current_version.Replace(".", "");
-                                        int lvi = Convert.ToInt32(lv);
-                                        int cvi = Convert.ToInt32(cv);
+                                        // The versions are compared part by part, so "1.2.10"
+                                        // is older than "1.3.0".
+                                        Version lvi = new Version(application.version);
+                                        Version cvi = new Version(m_current_version);
 
                                         if (lvi > cvi)
                                         {

@@ -31,6 +31,11 @@ namespace EvnoNor.Tests
             StandIns.Call(monitor, "checkApplicationUpdate");
             Assert.Single(stand.Messages());
 
+            // Versions are compared part by part: 1.10.0 is older than 2.0.0.
+            stand.Lista("config", "1.10.0");
+            StandIns.Call(monitor, "checkApplicationUpdate");
+            Assert.Single(stand.Messages());
+
             stand.Lista("config", "2.0.0");
             StandIns.Call(monitor, "checkApplicationUpdate");
             Assert.Single(stand.Messages());
