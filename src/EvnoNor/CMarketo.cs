@@ -151,12 +151,14 @@ namespace EvnoNor
             m_is_processing = true;
 
             // The network work runs on a new thread and this method returns at once. Callers poll
-            // isProcessing(), which createOrUpdate sets back to false when it finishes.
+            // isProcessing(), which createOrUpdate sets back to false when it finishes, and which
+            // is also cleared when no token could be fetched.
             if (m_is_token_expired)
             {
                 Thread oThread = new Thread(new ThreadStart(() =>
                 {
                     getToken();
+                    m_is_processing = false;
                 }));
                 oThread.Start();
             }
@@ -281,6 +283,7 @@ namespace EvnoNor
                 catch (Exception ex)
                 {
                     ex.ToString();
+                    m_is_processing = false;
                     return false;
                 }
             }
@@ -314,10 +317,12 @@ namespace EvnoNor
             m_bCreateOrUpdate = false;
 
             // The token is fetched on the calling thread here, unlike in subscribe, and the lookup
-            // waits for it.
+            // waits for it. Without a token the subscription can't be read, so it is kept.
             if (m_is_token_expired)
             {
                 getToken();
+                if (String.IsNullOrEmpty(m_token))
+                    return true;
             }
             
             Response2 oResponse = new Response2();
@@ -329,11 +334,12 @@ namespace EvnoNor
                 oWebRequest.MaximumAutomaticRedirections = 4;
                 oWebRequest.MaximumResponseHeadersLength = 4;
 
-                HttpWebResponse oWebResponse = (HttpWebResponse)oWebRequest.GetResponse();
-                Stream oResponseStream = oWebResponse.GetResponseStream();
-                DataContractJsonSerializer oJSONSerializer = new DataContractJsonSerializer(typeof(Response2));
-                oResponse = (Response2)oJSONSerializer.ReadObject(oResponseStream);
-                oWebResponse.Close();
+                using (HttpWebResponse oWebResponse = (HttpWebResponse)oWebRequest.GetResponse())
+                {
+                    Stream oResponseStream = oWebResponse.GetResponseStream();
+                    DataContractJsonSerializer oJSONSerializer = new DataContractJsonSerializer(typeof(Response2));
+                    oResponse = (Response2)oJSONSerializer.ReadObject(oResponseStream);
+                }
                 if (oResponse.success)
                 {
                     // Get the Promotion setting to persist it on disk
@@ -352,6 +358,12 @@ namespace EvnoNor
                         return isSubscribed(sEmail, sUserId, false);
                     }
                 }
+            }
+            catch (WebException ex)
+            {
+                // A network error or timeout says nothing of the subscription, so it is kept.
+                ex.ToString();
+                return true;
             }
             catch (Exception ex)
             {

@@ -27,6 +27,25 @@ namespace EvnoNor.Tests
         }
 
         [Fact]
+        public void AnUnreachableMarketingServiceKeepsTheRecipient()
+        {
+            EvnoNor service = stand.NewService();
+            Assert.True(service.getEmailInstance().send("subject", "first"));
+            stand.StopMarketing();
+            try
+            {
+                Assert.True(service.getEmailInstance().send("subject", "second"));
+            }
+            finally
+            {
+                stand.StartMarketing();
+            }
+            Assert.Equal(new[] { "first", "second" }, stand.Messages().ConvertAll(m => m.Body));
+            Assert.Equal(StandIns.Email, service.getRegHelperInstance().GetValueKey("CurrentEmail"));
+            Assert.False(service.stopping);
+        }
+
+        [Fact]
         public void ARejectedTokenIsFetchedAgainAndTheLookupRetried()
         {
             EvnoNor service = stand.NewService();
@@ -52,6 +71,29 @@ namespace EvnoNor.Tests
             Assert.Contains("\"email\": \"new@example.com\"", File.ReadAllText(stand.Leads));
             Assert.Equal(2, service.getRegHelperInstance().GetIntValueKey("user_id"));
             Assert.Equal(2, marketo.getUserId());
+        }
+
+        [Fact]
+        public void ASubscribeThatCantReachTheServiceStillEnds()
+        {
+            EvnoNor service = stand.NewService();
+            CMarketo marketo = service.getMarketoInstance();
+            Assert.True(marketo.isSubscribed(StandIns.Email, "1"));
+            stand.StopMarketing();
+            try
+            {
+                // The post fails with a valid token, then the token fetch itself fails.
+                marketo.subscribe("new@example.com", true);
+                StandIns.WaitFor(() => !marketo.isProcessing());
+                marketo.init(service);
+                marketo.subscribe("new@example.com", true);
+                StandIns.WaitFor(() => !marketo.isProcessing());
+            }
+            finally
+            {
+                stand.StartMarketing();
+            }
+            Assert.Equal(1, service.getRegHelperInstance().GetIntValueKey("user_id"));
         }
     }
 }
