@@ -213,11 +213,11 @@ namespace EvnoNor
                     {
                         m_dashboard_service.eventLog1.WriteEntry("get Alert config delete file exception:" + e.Message.ToString());
 
-                        TextReader textReader = new StreamReader(strEmailAlertsXmlFile);
-
-                        XmlSerializer deserializer = new XmlSerializer(typeof(email_alerts));
-                        EmailAlerts = (email_alerts)deserializer.Deserialize(textReader);
-                        textReader.Close();
+                        using (TextReader textReader = new StreamReader(strEmailAlertsXmlFile))
+                        {
+                            XmlSerializer deserializer = new XmlSerializer(typeof(email_alerts));
+                            EmailAlerts = (email_alerts)deserializer.Deserialize(textReader);
+                        }
 
                         return true;
                     }
@@ -230,11 +230,11 @@ namespace EvnoNor
 
                     if (File.Exists(strEmailAlertsXmlFile))
                     {
-                        TextReader textReader = new StreamReader(strEmailAlertsXmlFile);
-
-                        XmlSerializer deserializer = new XmlSerializer(typeof(email_alerts));
-                        EmailAlerts = (email_alerts)deserializer.Deserialize(textReader);
-                        textReader.Close();
+                        using (TextReader textReader = new StreamReader(strEmailAlertsXmlFile))
+                        {
+                            XmlSerializer deserializer = new XmlSerializer(typeof(email_alerts));
+                            EmailAlerts = (email_alerts)deserializer.Deserialize(textReader);
+                        }
                     }
                 }
                 catch (Exception e)

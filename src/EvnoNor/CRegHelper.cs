@@ -215,8 +215,10 @@ namespace EvnoNor
                 return outValue;
             }
 
-            // On the early return for a missing value, the key is left open until it is finalized.
+            // The key is closed before the null check, as in GetBoolValueKey.
             object value = keyWDNotify.GetValue(name);
+
+            keyWDNotify.Close();
 
             if (value == null)
             {
@@ -224,8 +226,6 @@ namespace EvnoNor
             }
 
             outValue = value.ToString();
-
-            keyWDNotify.Close();
 
             return outValue;
         }
@@ -250,14 +250,14 @@ namespace EvnoNor
 
             object value = keyWDNotify.GetValue(name);
 
+            keyWDNotify.Close();
+
             if (value == null)
             {
                 return outValue;
             }
 
             outValue = value.ToString();
-
-            keyWDNotify.Close();
 
             return outValue;
         }
@@ -276,6 +276,7 @@ namespace EvnoNor
             }
 
             object value = keyWDNotify.GetValue(name);
+            keyWDNotify.Close();
             if (value == null)
             {
                 return outvalue;
@@ -284,8 +285,6 @@ namespace EvnoNor
             // Convert.ToInt32 accepts a DWORD or a numeric string. It throws on non-numeric text
             // or values outside the int range.
             outvalue = Convert.ToInt32(value);
-
-            keyWDNotify.Close();
 
             return outvalue;
         }
@@ -383,6 +382,8 @@ namespace EvnoNor
 
             object value = key.GetValue(name);
 
+            key.Close();
+
             if (value == null)
             {
                 return outValue;
@@ -391,8 +392,6 @@ namespace EvnoNor
             // The cast requires a QWORD value, which comes back as a long. A value of any other
             // registry type throws InvalidCastException.
             outValue = DateTime.FromBinary((long)value);
-
-            key.Close();
 
             return outValue;
         }
