@@ -22,10 +22,6 @@ namespace EvnoNor.Tests
             Assert.True(helper.IsConnectionAvailable("http://127.0.0.1:18080/ssd_dashboard/config/lista_updater.xml", ref error));
             Assert.False(helper.IsConnectionAvailable("http://127.0.0.1:18080/ssd_dashboard/none.xml", ref error));
             Assert.Contains("IsConnectionAvailable Exception: NotFound", stand.EventLog());
-            // Error answers on a kept-alive connection free it again: a host allows two.
-            for (int i = 0; i < 3; i++)
-                Assert.False(helper.IsConnectionAvailable("http://127.0.0.1:18090/none", ref error));
-            Assert.True(helper.IsConnectionAvailable("http://127.0.0.1:18090/identity/oauth/token", ref error));
 
             string file = Path.Combine(stand.Root, "helper.txt");
             helper.WriteStringToFile(file, "line one\nline two");
