@@ -109,9 +109,9 @@ namespace EvnoNor
         private void checkApplicationUpdate()
         {
             String strNewVersion = "";
-            String str = "";
+            String subject = "";
             String body = "";
-            bool isHTML = false;
+            bool isEmailPhone = false;
             int iApp = 0;
 
             iApp = m_dashboard_service.getRegHelperInstance().GetIntValueKey(m_ea_app_update_string);
@@ -153,15 +153,15 @@ namespace EvnoNor
 
                             String current_culture = m_dashboard_service.getCurrentCulture();
 
-                            if (m_dashboard_service.getDownloadInstance().getSubjectAndBody(email_type.application_update, current_culture, ref str, ref body, ref isHTML))
+                            if (m_dashboard_service.getDownloadInstance().getSubjectAndBody(email_type.application_update, current_culture, ref subject, ref body, ref isEmailPhone))
                             {
-                                // HTML templates only get the unsubscribe text and a subject taken
-                                // from resources. The version numbers are filled in only for plain
-                                // text.
-                                if (isHTML)
+                                // A phone recipient's plain-text template only gets the unsubscribe
+                                // link and a subject taken from resources. The version numbers are
+                                // filled in only for the HTML e-mail.
+                                if (isEmailPhone)
                                 {
                                     body = body.Replace("<PARAM_1/>", m_dashboard_service.getDownloadInstance().getUnsubscribeForText());
-                                    str = getSubjectForText(current_culture);
+                                    subject = getSubjectForText(current_culture);
                                 }
                                 else
                                 {
@@ -172,15 +172,15 @@ namespace EvnoNor
 
                                 // Up to three attempts 10 s apart. The result of the third is not
                                 // checked, and the counter is raised whatever the outcome.
-                                if (!m_dashboard_service.getEmailInstance().send(str, body))
+                                if (!m_dashboard_service.getEmailInstance().send(subject, body))
                                 {
                                     m_dashboard_service.eventLog1.WriteEntry("Try 1. Failed to send email: " + "Application Update", System.Diagnostics.EventLogEntryType.Error);
                                     Thread.Sleep(10 * 1000);
-                                    if (!m_dashboard_service.getEmailInstance().send(str, body))
+                                    if (!m_dashboard_service.getEmailInstance().send(subject, body))
                                     {
                                         m_dashboard_service.eventLog1.WriteEntry("Try 2. Failed to send email: " + "Application Update", System.Diagnostics.EventLogEntryType.Error);
                                         Thread.Sleep(10 * 1000);
-                                        m_dashboard_service.getEmailInstance().send(str, body);
+                                        m_dashboard_service.getEmailInstance().send(subject, body);
                                     }
                                 }
                                 m_dashboard_service.eventLog1.WriteEntry("DALMEVIA SSD Dashboard Service. " + body, EventLogEntryType.Information);
@@ -296,7 +296,7 @@ namespace EvnoNor
             String regItem = "";
 
             String fw_version = "";
-            bool isHTML = false;
+            bool isEmailPhone = false;
 
             DateTime currentTime = DateTime.Now;
 
@@ -343,9 +343,9 @@ namespace EvnoNor
 
                             String current_culture = m_dashboard_service.getCurrentCulture();
 
-                            if (m_dashboard_service.getDownloadInstance().getSubjectAndBody(email_type.life, current_culture, ref subject, ref body, ref isHTML))
+                            if (m_dashboard_service.getDownloadInstance().getSubjectAndBody(email_type.life, current_culture, ref subject, ref body, ref isEmailPhone))
                             {
-                                if (isHTML)
+                                if (isEmailPhone)
                                 {
                                     body = body.Replace("<PARAM_1/>", m_dashboard_service.getDownloadInstance().getUnsubscribeForText());
                                     subject = getSubjectForText(current_culture);
@@ -429,9 +429,9 @@ namespace EvnoNor
                                 free_str = (ullTotalFreeBytes / danger_level).ToString("#,0");
                                 total_str = (ullTotalBytes / danger_level).ToString("#,0");
 
-                                if (m_dashboard_service.getDownloadInstance().getSubjectAndBody(email_type.drive_full, current_culture, ref subject, ref body, ref isHTML))
+                                if (m_dashboard_service.getDownloadInstance().getSubjectAndBody(email_type.drive_full, current_culture, ref subject, ref body, ref isEmailPhone))
                                 {
-                                    if (isHTML)
+                                    if (isEmailPhone)
                                     {
                                         body = body.Replace("<PARAM_1/>", m_dashboard_service.getDownloadInstance().getUnsubscribeForText());
                                         subject = getSubjectForText(current_culture);
@@ -502,9 +502,9 @@ namespace EvnoNor
 
                             String current_culture = m_dashboard_service.getCurrentCulture();
 
-                            if (m_dashboard_service.getDownloadInstance().getSubjectAndBody(email_type.firmware_update, current_culture, ref subject, ref body, ref isHTML))
+                            if (m_dashboard_service.getDownloadInstance().getSubjectAndBody(email_type.firmware_update, current_culture, ref subject, ref body, ref isEmailPhone))
                             {
-                                if (isHTML)
+                                if (isEmailPhone)
                                 {
                                     body = body.Replace("<PARAM_1/>", m_dashboard_service.getDownloadInstance().getUnsubscribeForText());
                                     subject = getSubjectForText(current_culture);
@@ -585,9 +585,9 @@ namespace EvnoNor
 
                             String current_culture = m_dashboard_service.getCurrentCulture();
 
-                            if (m_dashboard_service.getDownloadInstance().getSubjectAndBody(email_type.smart, current_culture, ref subject, ref body, ref isHTML))
+                            if (m_dashboard_service.getDownloadInstance().getSubjectAndBody(email_type.smart, current_culture, ref subject, ref body, ref isEmailPhone))
                             {
-                                if (isHTML)
+                                if (isEmailPhone)
                                 {
                                     body = body.Replace("<PARAM_1/>", m_dashboard_service.getDownloadInstance().getUnsubscribeForText());
                                     subject = getSubjectForText(current_culture);
@@ -651,9 +651,9 @@ namespace EvnoNor
 
                         String current_culture = m_dashboard_service.getCurrentCulture();
 
-                        if (m_dashboard_service.getDownloadInstance().getSubjectAndBody(email_type.temperature, current_culture, ref subject, ref body, ref isHTML))
+                        if (m_dashboard_service.getDownloadInstance().getSubjectAndBody(email_type.temperature, current_culture, ref subject, ref body, ref isEmailPhone))
                         {
-                            if (isHTML)
+                            if (isEmailPhone)
                             {
                                 body = body.Replace("<PARAM_1/>", m_dashboard_service.getDownloadInstance().getUnsubscribeForText());
                                 subject = getSubjectForText(current_culture);
