@@ -312,10 +312,6 @@ namespace EvnoNor
             {
                 if (isLifeOk)
                 {
-                    int iApp;
-                    // iApp is read here but not used in the life check.
-                    iApp = m_dashboard_service.getRegHelperInstance().GetIntValueKey(m_ea_app_update_string);
-
                     double iLifePercent = m_dashboard_service.getSanMiddleInstance().GetLifePercentage();
                     // Alerts only for 0 < life ≤ 5 %. A reading of exactly 0 is treated as no data
                     // and does not alert.
