@@ -288,7 +288,7 @@ namespace EvnoNor
         {
             // 2^30 bytes. It serves as both the minimum total size for the full check and the
             // divisor for the GB figures.
-            double danger_level = 1024 * 1024 * 1024; //GB;
+            double uGB = m_dashboard_service.getCodeHelperInstance().uGB;
             List<string> smartId = new List<string>();
             List<string> smartName = new List<string>();
             String subject = "";
@@ -397,7 +397,7 @@ namespace EvnoNor
                         // Drives with less than 1 GB of volume space are skipped, which also
                         // avoids dividing by zero. Example: 100 GB total with 4 GB free is 4 %,
                         // which is at or below 5 % and alerts.
-                        if (ullTotalBytes >= danger_level && 100.0 * ullTotalFreeBytes / ullTotalBytes <= 5.0)
+                        if (ullTotalBytes >= uGB && 100.0 * ullTotalFreeBytes / ullTotalBytes <= 5.0)
                         {
                             DateTime timerStartTime;
 
@@ -422,8 +422,8 @@ namespace EvnoNor
 
                                 // Sizes are given in whole GB with group separators. Example: 512
                                 // × 2^30 bytes becomes "512".
-                                free_str = (ullTotalFreeBytes / danger_level).ToString("#,0");
-                                total_str = (ullTotalBytes / danger_level).ToString("#,0");
+                                free_str = (ullTotalFreeBytes / uGB).ToString("#,0");
+                                total_str = (ullTotalBytes / uGB).ToString("#,0");
 
                                 if (m_dashboard_service.getDownloadInstance().getSubjectAndBody(email_type.drive_full, current_culture, ref subject, ref body, ref isEmailPhone))
                                 {
