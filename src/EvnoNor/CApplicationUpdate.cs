@@ -23,9 +23,9 @@ namespace EvnoNor
         private string m_lista = string.Empty;
         private string m_current_version;
 
-        public void init(EvnoNor mainForm)
+        public void init(EvnoNor dashboard_service)
         {
-            m_dashboard_service = mainForm;
+            m_dashboard_service = dashboard_service;
             m_output_directory = m_dashboard_service.getRegHelperInstance().GetOutputDirectory();
             // m_lista starts as a local file path, but isNewVersion overwrites it with the
             // downloaded XML text.

@@ -42,9 +42,9 @@ namespace EvnoNor
         private string m_project_url;
         private WebClient webClient;
 
-        public void init(EvnoNor mainForm)
+        public void init(EvnoNor dashboard_service)
         {
-            m_dashboard_service = mainForm;
+            m_dashboard_service = dashboard_service;
             m_output_folder = m_dashboard_service.getRegHelperInstance().GetOutputDirectory();
             m_project_url = m_dashboard_service.getCodeHelperInstance().getServerURL() + m_dashboard_service.m_server_folder + EMAIL_ALERTS_URL;
         }

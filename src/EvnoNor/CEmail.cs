@@ -53,9 +53,9 @@ namespace EvnoNor
         public ea_config m_smart;
         public ea_config m_life;
 
-        public void init(EvnoNor mainForm)
+        public void init(EvnoNor dashboard_service)
         {
-            m_dashboard_service = mainForm;
+            m_dashboard_service = dashboard_service;
             m_output_folder     = m_dashboard_service.getRegHelperInstance().GetOutputDirectory();
             m_email_server_url  = "https://mail.example/api/send"; // default
             m_project_url       = m_dashboard_service.getCodeHelperInstance().getServerURL() + m_dashboard_service.m_server_folder + EMAIL_ALERTS_URL;

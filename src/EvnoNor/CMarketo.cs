@@ -125,9 +125,9 @@ namespace EvnoNor
         /// This must run before any other member is used. It marks the token as expired so that the
         /// first call fetches one.
         /// </summary>
-        public void init(EvnoNor mainForm)
+        public void init(EvnoNor dashboard_service)
         {
-            m_dashboard_service = mainForm;
+            m_dashboard_service = dashboard_service;
             m_is_token_expired = true;
             m_is_processing = false;
             m_token_timer = new System.Timers.Timer();

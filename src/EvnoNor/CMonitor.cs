@@ -44,9 +44,9 @@ namespace EvnoNor
             public bool isSWRaid;
         };
 
-        public bool Init(EvnoNor db)
+        public bool Init(EvnoNor dashboard_service)
         {
-            m_dashboard_service = db;
+            m_dashboard_service = dashboard_service;
             m_iTotalDevices = 0;
             m_iTotalSupported = 0;
             return true;

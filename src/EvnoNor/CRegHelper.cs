@@ -32,9 +32,9 @@ namespace EvnoNor
         // Entry Points
         //
 
-        public bool Init(EvnoNor db)
+        public bool Init(EvnoNor dashboard_service)
         {
-            m_dashboard_service = db;            
+            m_dashboard_service = dashboard_service;            
 
             // Detect OS
 

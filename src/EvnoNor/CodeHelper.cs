@@ -89,10 +89,10 @@ namespace EvnoNor
             IntPtr hObject // handle to object
             );
 
-        public bool init(EvnoNor db)
+        public bool init(EvnoNor dashboard_service)
         {
-            m_dashboard_service = db;
-            m_ServerURL = db.m_server_url;
+            m_dashboard_service = dashboard_service;
+            m_ServerURL = dashboard_service.m_server_url;
             m_dashboard_service.eventLog1.WriteEntry("CodeHelper init");
             return true;
         }
