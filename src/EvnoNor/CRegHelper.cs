@@ -17,12 +17,12 @@ namespace EvnoNor
         private string m_strCurrentOutputDir;
 
 
-        const string RegWDPath_x86 = @"Software\DALMEVIA\SSD Dashboard";
-        const string RegWDPath_x64 = @"Software\Wow6432Node\DALMEVIA\SSD Dashboard";
+        const string RegProductPath_x86 = @"Software\DALMEVIA\SSD Dashboard";
+        const string RegProductPath_x64 = @"Software\Wow6432Node\DALMEVIA\SSD Dashboard";
         const string RegInstallFolder = "InstallPath";
         const string RegServiceStatusKey = "ServiceStatus";
 
-        public string RegWDPath = "";
+        public string RegProductPath = "";
        
 
         public RegistryKey RegInstalledKey = Registry.LocalMachine;       
@@ -38,25 +38,25 @@ namespace EvnoNor
 
             // Detect OS
 
-            RegistryKey regKey = Registry.LocalMachine.OpenSubKey(RegWDPath_x86, false);
+            RegistryKey regKey = Registry.LocalMachine.OpenSubKey(RegProductPath_x86, false);
 
             // The plain path is tried first, so if both keys exist the x86 path wins. The
             // Wow6432Node path is only used when the plain one is missing.
             if (regKey != null)
             {
                 // 32-bit OS
-                RegWDPath = RegWDPath_x86;
+                RegProductPath = RegProductPath_x86;
                 RegInstalledKey = Registry.LocalMachine;
                 regKey.Close();
             }
             else
             {
-                regKey = Registry.LocalMachine.OpenSubKey(RegWDPath_x64, false);
+                regKey = Registry.LocalMachine.OpenSubKey(RegProductPath_x64, false);
 
                 if (regKey != null)
                 {
                     // 64-bit OS
-                    RegWDPath = RegWDPath_x64;
+                    RegProductPath = RegProductPath_x64;
                     RegInstalledKey = Registry.LocalMachine;
                     regKey.Close();
                 }
@@ -122,7 +122,7 @@ namespace EvnoNor
         }
        
         /// <summary>
-        /// Read-only open. Returns null when RegWDPath does not exist or opening throws; the caller
+        /// Read-only open. Returns null when RegProductPath does not exist or opening throws; the caller
         /// then owns and must close the key.
         /// </summary>
         public RegistryKey openSubKey()
@@ -131,7 +131,7 @@ namespace EvnoNor
             try
             {
                 if (RegInstalledKey != null)
-                    return RegInstalledKey.OpenSubKey(RegWDPath);
+                    return RegInstalledKey.OpenSubKey(RegProductPath);
                 else
                     return null;
             }
@@ -140,7 +140,7 @@ namespace EvnoNor
                 Console.WriteLine(ex.Message);
 
                 m_dashboard_service.eventLog1.WriteEntry
-                ("openSubKey failed for: " + RegWDPath + " Exception: " + ex.Message, EventLogEntryType.Error);
+                ("openSubKey failed for: " + RegProductPath + " Exception: " + ex.Message, EventLogEntryType.Error);
 
                 return null;
             }
@@ -156,7 +156,7 @@ namespace EvnoNor
             try
             {
                 if (RegInstalledKey != null)
-                    return RegInstalledKey.OpenSubKey(RegWDPath, true);
+                    return RegInstalledKey.OpenSubKey(RegProductPath, true);
                 else
                     return null;
             }
@@ -165,7 +165,7 @@ namespace EvnoNor
                 Console.WriteLine(ex.Message);
 
                 m_dashboard_service.eventLog1.WriteEntry
-                ("openSubKeyToWrite failed for: " + RegWDPath + " Exception: " + ex.Message, EventLogEntryType.Error);
+                ("openSubKeyToWrite failed for: " + RegProductPath + " Exception: " + ex.Message, EventLogEntryType.Error);
 
                 return null;
             }
@@ -204,21 +204,21 @@ namespace EvnoNor
 
         public string GetValueKey(string name)
         {
-            RegistryKey keyWDNotify = null;
+            RegistryKey key = null;
 
             string outValue = string.Empty;
 
-            keyWDNotify = openSubKey();
+            key = openSubKey();
 
-            if (keyWDNotify == null)
+            if (key == null)
             {
                 return outValue;
             }
 
             // The key is closed before the null check, as in GetBoolValueKey.
-            object value = keyWDNotify.GetValue(name);
+            object value = key.GetValue(name);
 
-            keyWDNotify.Close();
+            key.Close();
 
             if (value == null)
             {
@@ -233,24 +233,24 @@ namespace EvnoNor
 
         /// <summary>
         /// Unlike GetValueKey, this reads an arbitrary HKLM path given by the caller. It does not
-        /// use RegWDPath.
+        /// use RegProductPath.
         /// </summary>
         public string GetStringValueKey(string location, string name)
         {
-            RegistryKey keyWDNotify = null;
+            RegistryKey key = null;
 
             string outValue = string.Empty;
 
-            keyWDNotify = Registry.LocalMachine.OpenSubKey(location);
+            key = Registry.LocalMachine.OpenSubKey(location);
 
-            if (keyWDNotify == null)
+            if (key == null)
             {
                 return outValue;
             }
 
-            object value = keyWDNotify.GetValue(name);
+            object value = key.GetValue(name);
 
-            keyWDNotify.Close();
+            key.Close();
 
             if (value == null)
             {
@@ -265,18 +265,18 @@ namespace EvnoNor
         public int GetIntValueKey(string name)
         {
 
-            RegistryKey keyWDNotify;
+            RegistryKey key;
 
             int outvalue = 0;
 
-            keyWDNotify = openSubKey();
-            if (keyWDNotify == null)
+            key = openSubKey();
+            if (key == null)
             {
                 return outvalue;
             }
 
-            object value = keyWDNotify.GetValue(name);
-            keyWDNotify.Close();
+            object value = key.GetValue(name);
+            key.Close();
             if (value == null)
             {
                 return outvalue;

@@ -57,7 +57,7 @@ namespace EvnoNor.Tests
             using (RegistryKey software = Registry.LocalMachine.OpenSubKey("Software", true))
                 software.DeleteSubKeyTree("DALMEVIA");
             Assert.True(reg.Init(service));
-            Assert.Equal(@"Software\Wow6432Node\DALMEVIA\SSD Dashboard", reg.RegWDPath);
+            Assert.Equal(@"Software\Wow6432Node\DALMEVIA\SSD Dashboard", reg.RegProductPath);
             Assert.Equal(stand.Root + "/wow/", reg.GetInstallDirectory());
 
             using (RegistryKey wow = Registry.LocalMachine.OpenSubKey(@"Software\Wow6432Node\DALMEVIA\SSD Dashboard", true))
