@@ -30,7 +30,7 @@ namespace EvnoNor
 
         // Client IDs and secrets
         private const string m_client_id = "YOUR_CLIENT_ID";
-        private const string m_enc_key = "YOUR_CLIENT_SECRET";
+        private const string m_client_secret = "YOUR_CLIENT_SECRET";
 
         private const string m_user_id_key = "user_id";
         private string m_token;
@@ -98,18 +98,18 @@ namespace EvnoNor
         }
 
         [DataContract]
-        public class Response2
+        public class LeadResponse
         {
             [DataMember]
             internal string requestId;
             [DataMember]
-            internal Result2[] result;
+            internal LeadResult[] result;
             [DataMember]
             internal bool success;
         }
 
         [DataContract]
-        public class Result2
+        public class LeadResult
         {
             [DataMember]
             internal int id;
@@ -181,7 +181,7 @@ namespace EvnoNor
 
             try
             {
-                string sURL = m_token_request.Replace("<basic_url/>", m_identity_url).Replace("<client_id/>", m_client_id).Replace("<client_secret/>", m_enc_key);
+                string sURL = m_token_request.Replace("<basic_url/>", m_identity_url).Replace("<client_id/>", m_client_id).Replace("<client_secret/>", m_client_secret);
                 HttpWebRequest oWebRequest = (HttpWebRequest)WebRequest.Create(sURL);
                 oWebRequest.MaximumAutomaticRedirections = 4;
                 // This limit is measured in kilobytes, not bytes.
@@ -325,7 +325,7 @@ namespace EvnoNor
                     return true;
             }
             
-            Response2 oResponse = new Response2();
+            LeadResponse oResponse = new LeadResponse();
 
             try
             {
@@ -337,8 +337,8 @@ namespace EvnoNor
                 using (HttpWebResponse oWebResponse = (HttpWebResponse)oWebRequest.GetResponse())
                 {
                     Stream oResponseStream = oWebResponse.GetResponseStream();
-                    DataContractJsonSerializer oJSONSerializer = new DataContractJsonSerializer(typeof(Response2));
-                    oResponse = (Response2)oJSONSerializer.ReadObject(oResponseStream);
+                    DataContractJsonSerializer oJSONSerializer = new DataContractJsonSerializer(typeof(LeadResponse));
+                    oResponse = (LeadResponse)oJSONSerializer.ReadObject(oResponseStream);
                 }
                 if (oResponse.success)
                 {
