@@ -178,9 +178,8 @@ namespace EvnoNor
                 }
                 catch(Exception e)
                 {
-                    e.ToString();
-                    if (e is WebException && ((WebException)e).Response != null)
-                        ((WebException)e).Response.Close();
+                    if (e is WebException webException && webException.Response != null)
+                        webException.Response.Close();
                 }
             }
             return false;

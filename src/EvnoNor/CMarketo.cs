@@ -193,9 +193,8 @@ namespace EvnoNor
                 oToken = (Token)oJSONSerializer.ReadObject(oResponseStream);
                 oWebResponse.Close();
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                ex.ToString();
                 return;
             }
             if (oToken != null)
@@ -280,9 +279,8 @@ namespace EvnoNor
                     oWebResponse.Close();
                     bResult = oResponse.success;
                 }
-                catch (Exception ex)
+                catch (Exception)
                 {
-                    ex.ToString();
                     m_is_processing = false;
                     return false;
                 }
@@ -359,15 +357,13 @@ namespace EvnoNor
                     }
                 }
             }
-            catch (WebException ex)
+            catch (WebException)
             {
                 // A network error or timeout says nothing of the subscription, so it is kept.
-                ex.ToString();
                 return true;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                ex.ToString();
             }
             return false;
         }
