@@ -211,7 +211,7 @@ namespace EvnoNor
                     }
                     catch (Exception e)
                     {
-                        m_dashboard_service.eventLog1.WriteEntry("get Alert config delete file exception:" + e.Message.ToString());
+                        m_dashboard_service.eventLog1.WriteEntry("get Alert config delete file exception:" + e.Message);
 
                         using (TextReader textReader = new StreamReader(strEmailAlertsXmlFile))
                         {
@@ -239,7 +239,7 @@ namespace EvnoNor
                 }
                 catch (Exception e)
                 {
-                    m_dashboard_service.eventLog1.WriteEntry("get Alert config download file exception:" + e.Message.ToString());
+                    m_dashboard_service.eventLog1.WriteEntry("get Alert config download file exception:" + e.Message);
                     return false;
                 }
             }

@@ -89,7 +89,7 @@ namespace EvnoNor
             return m_dashboard_service.getRegHelperInstance().GetIntValueKey(m_current_user_id_string);
         }
 
-        // In other news, the server gets included in the config
+        // The alert settings also carry the mail API's URL.
         public void setEmailAlertsServerUrl()
         {
             if (m_dashboard_service.getDownloadInstance().getAlertsConfig(ref m_email_alerts))
@@ -193,17 +193,14 @@ namespace EvnoNor
         public string generateToken()
         {
             string strToken         = String.Empty;
-            string m_serverPayload  = "<TOKEN_PREFIX>" + DateTime.UtcNow.Ticks.ToString() + "<TOKEN_SUFFIX>";
-            string key_temp = "<AES_KEY_BASE64>";
-            string iv_temp  = "<AES_IV_BASE64>";
+            string serverPayload    = "<TOKEN_PREFIX>" + DateTime.UtcNow.Ticks.ToString() + "<TOKEN_SUFFIX>";
+            string keyBase64 = "<AES_KEY_BASE64>";
+            string ivBase64  = "<AES_IV_BASE64>";
             try
             {
-                using (AesCryptoServiceProvider aes = new AesCryptoServiceProvider())
-                {
-                    Byte[] key = Convert.FromBase64String(key_temp);
-                    Byte[] iv = Convert.FromBase64String(iv_temp);
-                    strToken = Convert.ToBase64String(EncryptStringToBytes_Aes(m_serverPayload, key, iv));
-                }
+                Byte[] key = Convert.FromBase64String(keyBase64);
+                Byte[] iv = Convert.FromBase64String(ivBase64);
+                strToken = Convert.ToBase64String(EncryptStringToBytes_Aes(serverPayload, key, iv));
             }
             catch(Exception e)
             {
