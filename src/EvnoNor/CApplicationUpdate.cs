@@ -58,7 +58,6 @@ namespace EvnoNor
 
                 XmlSerializer deserializer = new XmlSerializer(typeof(lista));
                 lista list = (lista)deserializer.Deserialize(textReader);
-                listaApplication_Installer application = list.Application_Installer;
                 textReader.Close();
 
                 return list;
@@ -104,13 +103,12 @@ namespace EvnoNor
 
                                     if (list != null)
                                     {
-                                        application = list.Application_Installer;
                                         // The versions are compared part by part, so "1.2.10"
                                         // is older than "1.3.0".
-                                        Version lvi = new Version(application.version);
-                                        Version cvi = new Version(m_current_version);
+                                        Version listedVersion = new Version(application.version);
+                                        Version installedVersion = new Version(m_current_version);
 
-                                        if (lvi > cvi)
+                                        if (listedVersion > installedVersion)
                                         {
                                             version = application.version;
                                             return true;
