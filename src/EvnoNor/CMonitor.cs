@@ -92,13 +92,13 @@ namespace EvnoNor
         }
         private string getSubjectForText(String current_culture)
         {
-            String str;
+            String resourceName;
             // Keeps everything after the third character of the culture name. For "en-US" this
             // gives "US", so the resource looked up is "subject_US". A name shorter than three
             // characters throws.
-            str = "subject_" + current_culture.Substring(3, current_culture.Length - 3);
+            resourceName = "subject_" + current_culture.Substring(3, current_culture.Length - 3);
             // A missing resource makes GetObject return null, and ToString on it then throws.
-            return Resources.ResourceManager.GetObject(str).ToString();
+            return Resources.ResourceManager.GetObject(resourceName).ToString();
         }
         /// <summary>
         /// Sends the application update alert, with the counter under ea_app_update acting as both

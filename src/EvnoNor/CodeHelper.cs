@@ -153,9 +153,8 @@ namespace EvnoNor
             // An invalid URL throws here, outside the try block.
             Uri myUri = new Uri(strURL);
 
-            WebRequest myWebRequest = null;
             // Create the web request for the URL.
-            myWebRequest = WebRequest.Create(myUri);
+            WebRequest myWebRequest = WebRequest.Create(myUri);
 
             // Get the response.
             WebResponse myWebResponse = null;
@@ -181,7 +180,6 @@ namespace EvnoNor
             if (myWebResponse != null)
             {
                 myWebResponse.Close();
-                myWebRequest = null;
             }
             return true;
         }
